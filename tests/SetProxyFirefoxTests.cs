@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Windows.Forms;
 using GalroNix.WeChangeIP.Domain;
 using GalroNix.WeChangeIP.PluginFirefox;
 using Xunit;
@@ -162,6 +163,26 @@ namespace GalroNix.WeChangeIP.PluginFirefox.Tests
             disabled.Enabled = false;
             Assert.True(Plugin(HostWithProfile("default")).ApplySettings(disabled));
             Assert.Equal(OldPrefs, File.ReadAllText(Prefs("a.default")));
+        }
+
+        [Fact]
+        public void PanelShowsDefaultOrTheStoredNameAndSavesWhatIsTyped()
+        {
+            var empty = Plugin(new TestHost());
+            var emptyPanel = empty.GetUserInterface();
+            Assert.True(empty.LoadUISettings());
+            Assert.Equal("default", emptyPanel.Controls.Find("txtFirefoxProfile", true)[0].Text);
+
+            TestHost host = HostWithProfile("work");
+            var plugin = Plugin(host);
+            Control textBox = plugin.GetUserInterface().Controls.Find("txtFirefoxProfile", true)[0];
+            Assert.Same(plugin.GetUserInterface(), plugin.GetUserInterface());
+            plugin.LoadUISettings();
+            Assert.Equal("work", textBox.Text);
+
+            textBox.Text = "typed";
+            Assert.True(plugin.SaveUISettings());
+            Assert.Equal("typed", host.GetPluginSetting("Firefox", "Profile"));
         }
     }
 }
