@@ -25,20 +25,20 @@ namespace GalroNix.WeChangeIP.PluginFirefox
         {
             this.pluginHost = pluginHost;
             this.profileName = pluginHost.GetPluginSetting("Firefox", "Profile");
-        }
-
-        /// <summary>
-        /// This runs before SetPluginHost, so the lookup here always uses the initial "default"
-        /// name.
-        /// </summary>
-        public SetProxyFirefox()
-        {
-            this.profilePath = GetApplicationDataDir() + @"\Mozilla\Firefox";
 
             if (profileName.Equals(string.Empty))
             {
                 profileName = "default";
             }
+        }
+
+        /// <summary>
+        /// This runs before SetPluginHost, so the lookup here uses the initial "default" name;
+        /// SetPluginHost turns an empty stored name into "default" too.
+        /// </summary>
+        public SetProxyFirefox()
+        {
+            this.profilePath = GetApplicationDataDir() + @"\Mozilla\Firefox";
 
             this.profilePath = profilePath + @"\" + GetProfilePath(profileName);
         }

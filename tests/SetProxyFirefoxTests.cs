@@ -129,6 +129,17 @@ namespace GalroNix.WeChangeIP.PluginFirefox.Tests
         }
 
         [Fact]
+        public void NoStoredProfileNameWritesTheDefaultProfile()
+        {
+            WriteProfiles(TwoProfiles, "a.default", "b.work");
+
+            Assert.True(Plugin(new TestHost()).ApplySettings(Manual()));
+
+            Assert.Contains("\"network.proxy.http\", \"http.local\"", File.ReadAllText(Prefs("a.default")));
+            Assert.Equal(OldPrefs, File.ReadAllText(Prefs("b.work")));
+        }
+
+        [Fact]
         public void OneProxyForAllPointsEveryProtocolAtTheHttpProxy()
         {
             WriteProfiles(TwoProfiles, "a.default", "b.work");
