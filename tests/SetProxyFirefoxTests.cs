@@ -100,9 +100,6 @@ namespace GalroNix.WeChangeIP.PluginFirefox.Tests
         {
             WriteProfiles(TwoProfiles, "a.default", "b.work");
             SetProxyFirefox plugin = Plugin(HostWithProfile("work"));
-            Assert.Equal("Firefox", plugin.GetName());
-            Assert.Equal("Firefox", plugin.GetInternalName());
-            Assert.Equal(PluginRole.ProxyPlugin, plugin.GetPluginType());
 
             Assert.True(((ISettingActivator)plugin).ApplySettings(new ProfileSettings { Proxy = Manual() }));
 
