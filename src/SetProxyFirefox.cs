@@ -26,7 +26,7 @@ namespace GalroNix.WeChangeIP.PluginFirefox
             this.pluginHost = pluginHost;
             this.profileName = pluginHost.GetPluginSetting("Firefox", "Profile");
 
-            if (profileName.Equals(string.Empty))
+            if (string.IsNullOrEmpty(profileName))
             {
                 profileName = "default";
             }
@@ -34,7 +34,7 @@ namespace GalroNix.WeChangeIP.PluginFirefox
 
         /// <summary>
         /// This runs before SetPluginHost, so the lookup here uses the initial "default" name;
-        /// SetPluginHost turns an empty stored name into "default" too.
+        /// SetPluginHost turns an empty or missing stored name into "default" too.
         /// </summary>
         public SetProxyFirefox()
         {
@@ -123,7 +123,7 @@ namespace GalroNix.WeChangeIP.PluginFirefox
                 fs = new FileStream(GetApplicationDataDir() + @"\Mozilla\Firefox\profiles.ini",
                     FileMode.Open);
 
-                sr = new StreamReader(fs, Encoding.Default);
+                sr = new StreamReader(fs, Encoding.UTF8);
 
                 string tmpPath;
 
@@ -154,9 +154,11 @@ namespace GalroNix.WeChangeIP.PluginFirefox
 
                     // This is checked after every line, so Name and Path may come in either order
                     // within a section. Example: Path=Profiles/x.default becomes
-                    // <AppData>\Mozilla\Firefox\Profiles\x.default.
+                    // <AppData>\Mozilla\Firefox\Profiles\x.default; an absolute Path is used as is.
                     if (profile.Equals(name) && !path.Equals(""))
                     {
+                        if (Path.IsPathRooted(path)) return path;
+
                         path = path.Replace('/', '\\');
 
                         return GetApplicationDataDir() + @"\Mozilla\Firefox\" + path;
@@ -202,7 +204,7 @@ namespace GalroNix.WeChangeIP.PluginFirefox
             {
                 fs = new FileStream(filename, FileMode.Open);
 
-                sr = new StreamReader(fs, Encoding.Default);
+                sr = new StreamReader(fs, Encoding.UTF8);
 
                 while (!sr.EndOfStream)
                 {

@@ -34,7 +34,7 @@ namespace GalroNix.WeChangeIP.PluginFirefox.Tests
     public class SetProxyFirefoxTests
     {
         const string OldPrefs =
-            "user_pref(\"browser.startup.homepage\", \"about:blank\");\n" +
+            "user_pref(\"browser.download.dir\", \"/home/j\u00f6rg\");\n" +
             "user_pref(\"network.proxy.http\", \"old.example\");\n" +
             "user_pref(\"network.proxy.type\", 0);\n" +
             "user_pref(\"general.useragent.locale\", \"en-US\");\n";
@@ -106,7 +106,7 @@ namespace GalroNix.WeChangeIP.PluginFirefox.Tests
             Assert.Equal(OldPrefs, File.ReadAllText(Prefs("a.default")));
             string prefs = File.ReadAllText(Prefs("b.work"));
             Assert.Equal(
-                "user_pref(\"browser.startup.homepage\", \"about:blank\");\n" +
+                "user_pref(\"browser.download.dir\", \"/home/j\u00f6rg\");\n" +
                 "user_pref(\"general.useragent.locale\", \"en-US\");\n" +
                 "user_pref(\"network.proxy.ftp\", \"ftp.local\");\n" +
                 "user_pref(\"network.proxy.ftp_port\", 21);\n" +
@@ -131,6 +131,7 @@ namespace GalroNix.WeChangeIP.PluginFirefox.Tests
             WriteProfiles(TwoProfiles, "a.default", "b.work");
 
             Assert.True(Plugin(new TestHost()).ApplySettings(Manual()));
+            Assert.True(Plugin(HostWithProfile(null)).ApplySettings(Manual()));
 
             Assert.Contains("\"network.proxy.http\", \"http.local\"", File.ReadAllText(Prefs("a.default")));
             Assert.Equal(OldPrefs, File.ReadAllText(Prefs("b.work")));
