@@ -102,9 +102,7 @@ namespace GalroNix.WeChangeIP.PluginFirefox
 
         private string GetApplicationDataDir()
         {
-            string profilePath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-
-            return profilePath;
+            return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         }
 
         /// <summary>
