@@ -123,23 +123,23 @@ namespace GalroNix.WeChangeIP.PluginFirefox
 
                 sr = new StreamReader(fs, Encoding.UTF8);
 
-                string tmpPath;
+                string line;
 
                 while (!sr.EndOfStream)
                 {
-                    tmpPath = sr.ReadLine().Trim();
+                    line = sr.ReadLine().Trim();
 
                     // A section header clears the name and path gathered so far, so keys from
                     // different profiles never mix.
-                    if (tmpPath.ToLower().IndexOf("[profile") >= 0)
+                    if (line.ToLower().IndexOf("[profile") >= 0)
                     {
                         path = "";
                         name = "";
                     }
 
-                    if (tmpPath.IndexOf("=") >= 0)
+                    if (line.IndexOf("=") >= 0)
                     {
-                        string[] splits = tmpPath.Split('=');
+                        string[] splits = line.Split('=');
                         if (splits[0].Trim().ToLower().Equals("path"))
                         {
                             path = splits[1].Trim();
